@@ -82,13 +82,13 @@ namespace ConfigureWebAdaptor
 
                     // check if the path ends with "portal"
                     // if not modify the URL
-                    if (!waUri.LocalPath.EndsWith("/portal"))
+                    if (!waUri.LocalPath.TrimEnd('/').EndsWith("/portal"))
                     {
                         UriBuilder newUriBuilder = new UriBuilder();
                         newUriBuilder.Host = waUri.Host;
                         newUriBuilder.Port = waUri.Port;
                         newUriBuilder.Scheme = waUri.Scheme;
-                        newUriBuilder.Path = waUri.LocalPath + "/portal/";
+                        newUriBuilder.Path = waUri.LocalPath.TrimEnd('/') + "/portal/";
                         waUri = newUriBuilder.Uri;
                     }
                 }
@@ -305,9 +305,9 @@ namespace ConfigureWebAdaptor
                     System.Environment.Exit(1);
                     return false;
                 }
-                HttpWebResponse httpResponse = Util.SendHttpGetRequest(waUri, "", serverCookie, requestTimeOut);
+                using HttpWebResponse httpResponse = Util.SendHttpGetRequest(waUri, "", serverCookie, requestTimeOut);
                 cookieColl = httpResponse.Cookies;
-                var reader = new StreamReader(httpResponse.GetResponseStream());
+                using var reader = new StreamReader(httpResponse.GetResponseStream());
                 string returnString = reader.ReadToEnd();
 
                 string searchString = @"id=""__VIEWSTATE"" value=""";
@@ -330,22 +330,21 @@ namespace ConfigureWebAdaptor
             {
                 try
                 {
-                    // A non-web exception leaves wEx null; the dereference below throws into the
-                    // inner catch, which reports a missing URL.
+                    // A non-web exception leaves wEx null and is reported with its own message.
                     WebException wEx = e as WebException;
-                    if (wEx.Response != null && ((HttpWebResponse)wEx.Response).StatusCode == System.Net.HttpStatusCode.Forbidden)
+                    if (wEx?.Response != null && ((HttpWebResponse)wEx.Response).StatusCode == System.Net.HttpStatusCode.Forbidden)
                     {
                         Console.WriteLine("The web adaptor configuration URL has to be accessed from the machine hosting the web adaptor.");
                         System.Environment.Exit(1);
                         return false;
                     }
-                    else if (wEx.Status == WebExceptionStatus.ConnectFailure)
+                    else if (wEx?.Status == WebExceptionStatus.ConnectFailure)
                     {
                         Console.WriteLine("ERROR: WebAdaptorURL does not exists.");
                         System.Environment.Exit(1);
                         return false;
                     }
-                    Console.WriteLine("Unable to register with Portal. " + wEx.Message);
+                    Console.WriteLine("Unable to register with Portal. " + e.Message);
                     System.Environment.Exit(1);
                     return false;
                 }

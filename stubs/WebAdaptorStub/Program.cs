@@ -45,7 +45,8 @@ app.Run(async context =>
 {
     string path = context.Request.Path.Value!.TrimEnd('/');
     string component = path.Substring(path.LastIndexOf('/') + 1).ToLowerInvariant();
-    if (component != "server" && component != "portal")
+    // An empty segment, as in "/webadaptor//server", names no page.
+    if (path.Contains("//") || (component != "server" && component != "portal"))
     {
         context.Response.StatusCode = 404;
         return;

@@ -101,7 +101,7 @@ namespace ConfigureWebAdaptor.Tests
             File.Delete(CertFile);
         }
 
-        static int FreePort()
+        public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using Xunit;
 
 namespace ConfigureWebAdaptor.Tests
@@ -23,36 +25,40 @@ namespace ConfigureWebAdaptor.Tests
 
     public class EndToEndTests
     {
-        static (int ExitCode, string Output) Server(Stub stub, string password)
+        static (int ExitCode, string Output) Server(Stub stub, string password, string path = "/webadaptor")
         {
-            return Tool.Run(null, "MODE=server", "WA_URL=http://127.0.0.1:" + stub.HttpPort + "/webadaptor",
+            return Tool.Run(null, "MODE=server", "WA_URL=http://127.0.0.1:" + stub.HttpPort + path,
                 "URL=https://gis.example.com:6443/gis", "USERNAME=admin", "PASSWORD=" + password, "ISADMIN=true");
         }
 
-        static (int ExitCode, string Output) Portal(Stub stub, string username)
+        static (int ExitCode, string Output) Portal(Stub stub, string username, string path = "/webadaptor")
         {
-            return Tool.Run(stub.CertFile, "MODE=portal", "WA_URL=https://127.0.0.1:" + stub.HttpsPort + "/webadaptor",
+            return Tool.Run(stub.CertFile, "MODE=portal", "WA_URL=https://127.0.0.1:" + stub.HttpsPort + path,
                 "URL=https://portal.example.com/portal", "USERNAME=" + username, "PASSWORD=s3cret", "REINDEX=false");
         }
 
-        [Fact]
-        public void ServerModeRegisters()
+        [Theory]
+        [InlineData("/webadaptor")]
+        [InlineData("/webadaptor/server/")]
+        public void ServerModeRegisters(string path)
         {
             using Stub stub = new Stub();
 
-            var (exitCode, output) = Server(stub, "s3cret");
+            var (exitCode, output) = Server(stub, "s3cret", path);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Successfully Registered.", output);
             Assert.Contains("Registered server https://gis.example.com:6443/gis (administrative access on)", stub.Stop());
         }
 
-        [Fact]
-        public void PortalModeRegistersOverHttps()
+        [Theory]
+        [InlineData("/webadaptor")]
+        [InlineData("/webadaptor/portal/")]
+        public void PortalModeRegistersOverHttps(string path)
         {
             using Stub stub = new Stub();
 
-            var (exitCode, output) = Portal(stub, "admin");
+            var (exitCode, output) = Portal(stub, "admin", path);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Successfully Registered.", output);
@@ -69,6 +75,27 @@ namespace ConfigureWebAdaptor.Tests
             Assert.Equal(1, exitCode);
             Assert.Contains("The account \"admin\" is not an administrator", output);
             Assert.DoesNotContain("Registered server", stub.Stop());
+        }
+
+        [Fact]
+        public void PageWithoutKeyFails()
+        {
+            int port = Stub.FreePort();
+            using HttpListener page = new HttpListener();
+            page.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            page.Start();
+            Task.Run(() =>
+            {
+                HttpListenerContext context = page.GetContext();
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("<html><body><form></form></body></html>"));
+                context.Response.Close();
+            });
+
+            var (exitCode, output) = Tool.Run(null, "MODE=server", "WA_URL=http://127.0.0.1:" + port + "/webadaptor",
+                "URL=https://gis.example.com:6443/gis", "USERNAME=admin", "PASSWORD=s3cret", "ISADMIN=true");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("The Web Adaptor page has no public key.", output);
         }
 
         [Fact]

@@ -81,13 +81,13 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                     // check if the path ends with "server"
                     // if not modify the URL, because of some weirdness in setting server.war 
                     // the website path becomes server\server
-                    if (!waUri.LocalPath.EndsWith("/server"))
+                    if (!waUri.LocalPath.TrimEnd('/').EndsWith("/server"))
                     {
                         UriBuilder newUriBuilder = new UriBuilder();
                         newUriBuilder.Host = waUri.Host;
                         newUriBuilder.Port = waUri.Port;
                         newUriBuilder.Scheme = waUri.Scheme;
-                        newUriBuilder.Path = waUri.LocalPath + "/server/";
+                        newUriBuilder.Path = waUri.LocalPath.TrimEnd('/') + "/server/";
                         waUri = newUriBuilder.Uri;
                     }
                 }
@@ -284,10 +284,8 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                     if (returnString.Contains("<p class=\"errorLabel\">"))
                     {
                         int openParaIdx = returnString.IndexOf("<p class=\"errorLabel\">");
-                        // LastIndexOf takes the last "</p>" on the page, so anything between the
-                        // label and that last paragraph end is printed too, with only the label's
-                        // own tags stripped.
-                        int closeParaIdx = returnString.LastIndexOf("</p>");
+                        // The first "</p>" after the label ends it, so only that paragraph is printed.
+                        int closeParaIdx = returnString.IndexOf("</p>", openParaIdx);
                         Console.WriteLine(HttpUtility.HtmlDecode(returnString.Substring(openParaIdx, closeParaIdx - openParaIdx).Replace
                             ("<p class=\"errorLabel\">", "").Replace("</p>", "").Trim()));
                     }
@@ -318,7 +316,8 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
 
         /// <summary>
         /// Loads the setup page and pulls out the RSA modulus, exponent, view state and event
-        /// validation. Returns false if the key fields are absent, which makes Main skip Configure.
+        /// validation. Returns false if the key fields are absent; Main then reports it and exits
+        /// with 1.
         /// </summary>
         public bool getPublicKey()
         {
@@ -333,10 +332,10 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                 // Replaces any query from the given URL with RequestType=cmdline.
                 myUbuilder.Query = "RequestType=cmdline";
                 Uri myUri = myUbuilder.Uri;
-                HttpWebResponse httpResponse = Util.SendHttpGetRequest(myUri, "", serverCookie, requestTimeOut);
+                using HttpWebResponse httpResponse = Util.SendHttpGetRequest(myUri, "", serverCookie, requestTimeOut);
                 // Kept in a static field so Configure can send these cookies with the POST.
                 cookieColl = httpResponse.Cookies;
-                var reader = new StreamReader(httpResponse.GetResponseStream());
+                using var reader = new StreamReader(httpResponse.GetResponseStream());
                 string returnString = reader.ReadToEnd();
 
                 int openParaIdx, closeParaIdx;
@@ -408,24 +407,23 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
             {
                 try
                 {
-                    // A non-web exception leaves wEx null; the next line then throws, and the
-                    // inner catch reports it as a missing URL.
+                    // A non-web exception leaves wEx null and is reported with its own message.
                     WebException wEx = e as WebException;
                     // A 403 is read as the page refusing remote access, hence the message to run
                     // on the adaptor host.
-                    if (wEx.Response != null && ((HttpWebResponse)wEx.Response).StatusCode == System.Net.HttpStatusCode.Forbidden)
+                    if (wEx?.Response != null && ((HttpWebResponse)wEx.Response).StatusCode == System.Net.HttpStatusCode.Forbidden)
                     {
                         Console.WriteLine("The web adaptor configuration URL has to be accessed from the machine hosting the web adaptor.");
                         System.Environment.Exit(1);
                         return false;
                     }
-                    else if (wEx.Status == WebExceptionStatus.ConnectFailure)
+                    else if (wEx?.Status == WebExceptionStatus.ConnectFailure)
                     {
                         Console.WriteLine("ERROR: WebAdaptorURL does not exists.");
                         System.Environment.Exit(1);
                         return false;
                     }
-                    Console.WriteLine("Unable to register with ArcGIS Server. " + wEx.Message);
+                    Console.WriteLine("Unable to register with ArcGIS Server. " + e.Message);
                     System.Environment.Exit(1);
                     return false;
                 }
@@ -453,6 +451,11 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                     WebAdaptorConfig entryPoint = new WebAdaptorConfig(properties);
                     if (entryPoint.getPublicKey())
                         entryPoint.Configure();
+                    else
+                    {
+                        Console.WriteLine("Unable to register with ArcGIS Server. The Web Adaptor page has no public key.");
+                        System.Environment.Exit(1);
+                    }
                 }
                 else if (mode.ToLower().Equals("portal"))
                 {
