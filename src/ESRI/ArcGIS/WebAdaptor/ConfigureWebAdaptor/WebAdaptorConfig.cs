@@ -8,6 +8,7 @@ using System.Web;
 using System.Runtime.InteropServices;
 using System.Net.Security;
 using System.Security.Principal;
+using ConfigureWebAdaptor;
 
 namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
 {
@@ -459,7 +460,7 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                 }
                 else if (mode.ToLower().Equals("portal"))
                 {
-                    global::ConfigureWebAdaptor.PortalWebAdaptorConfig entryPoint = new global::ConfigureWebAdaptor.PortalWebAdaptorConfig(properties);
+                    PortalWebAdaptorConfig entryPoint = new PortalWebAdaptorConfig(properties);
                     if (entryPoint.validate())
                         entryPoint.Configure();
                 }
