@@ -332,8 +332,7 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                 UriBuilder myUbuilder = new UriBuilder(waUri);
                 // Replaces any query from the given URL with RequestType=cmdline.
                 myUbuilder.Query = "RequestType=cmdline";
-                Uri myUri = myUbuilder.Uri;
-                using HttpWebResponse httpResponse = Util.SendHttpGetRequest(myUri, "", serverCookie, requestTimeOut);
+                using HttpWebResponse httpResponse = Util.SendHttpGetRequest(myUbuilder.Uri, "", serverCookie, requestTimeOut);
                 // Kept in a static field so Configure can send these cookies with the POST.
                 cookieColl = httpResponse.Cookies;
                 using var reader = new StreamReader(httpResponse.GetResponseStream());
@@ -356,10 +355,9 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                 if (start < 0)
                     return false;
 
-                int last = 0;
                 // The end of the value is the first "\" />" after the attribute start, so the page
                 // must write the input tag with that exact spacing.
-                last = returnString.IndexOf("\" />", start); // 0 < last is not true if not found
+                int last = returnString.IndexOf("\" />", start); // 0 < last is not true if not found
                 if (last < 0)
                     return false;
                 int len = last - (start + modString.Length);
@@ -371,7 +369,6 @@ namespace ESRI.ArcGIS.WebAdaptor.ConfigureWebAdaptor
                 if (start < 0)
                     return false;
 
-                last = 0;
                 last = returnString.IndexOf("\" />", start); //  0 < last is not true if not found
                 if (last < 0)
                     return false;
